@@ -1,0 +1,5 @@
+namespace bralevex_overlay_lite;
+
+public partial class App : System.Windows.Application
+{
+}
