@@ -107,7 +107,7 @@ namespace bralevex
             // (확인용) 제목에 버전 표시하고 싶으면
             _vm.AppVersionText = "버전 " + GetCurrentVersionString();
 
-            _http.BaseAddress = new Uri(API_BASE_URL);
+            _http.BaseAddress = new Uri(Environment.GetEnvironmentVariable(ApiService.BaseUrlVariable) ?? API_BASE_URL);
             _http.DefaultRequestHeaders.Accept.Clear();
             _http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             _api = new ApiService(_tokenStore);

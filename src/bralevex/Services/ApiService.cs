@@ -14,6 +14,8 @@ namespace bralevex.Services
         private readonly HttpClient _http;
         private readonly TokenStore _tokenStore;
         private const string BaseUrl = "https://api.alarm-service.example";
+        // When set, this environment variable points the client at another server (such as the stub).
+        public const string BaseUrlVariable = "BRALEVEX_API_BASE_URL";
         private readonly SemaphoreSlim _refreshLock = new(1, 1);
 
         public ApiService(TokenStore tokenStore)
@@ -21,7 +23,7 @@ namespace bralevex.Services
             _tokenStore = tokenStore;
             _http = new HttpClient
             {
-                BaseAddress = new Uri(BaseUrl)
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable(BaseUrlVariable) ?? BaseUrl)
             };
 
             _http.DefaultRequestHeaders.Accept.Clear();

@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Threading.Tasks;
+using bralevex.Services;
+using Xunit;
+
+namespace bralevex.Tests
+{
+    public class ApiStubTests : IClassFixture<StubServer>
+    {
+        private readonly StubServer _stub;
+
+        public ApiStubTests(StubServer stub)
+        {
+            _stub = stub;
+        }
+
+        [Fact]
+        public async Task CheckUpdateAsync_OffersOnlyANewerRelease()
+        {
+            var api = new ApiService(new TokenStore());
+
+            var older = await api.CheckUpdateAsync("1.0.0.0");
+            Assert.True(older.UpdateRequired);
+            Assert.Equal(StubServer.ReleaseVersion, older.LatestVersion);
+            Assert.StartsWith(_stub.BaseUrl, older.DownloadUrl);
+
+            var same = await api.CheckUpdateAsync(StubServer.ReleaseVersion);
+            Assert.False(same.UpdateRequired);
+        }
+
+        [Fact]
+        public async Task RegisterEasyAsync_TakenName_FailsWithServersMessage()
+        {
+            using (var http = new HttpClient())
+            {
+                var first = await http.PostAsJsonAsync(_stub.BaseUrl + "/api/auth/register", new { username = "taken_name", password = "secret1" });
+                first.EnsureSuccessStatusCode();
+            }
+
+            var api = new ApiService(new TokenStore());
+            var ex = await Assert.ThrowsAsync<Exception>(() => api.RegisterEasyAsync("taken_name", "secret1"));
+            Assert.Equal("username is already taken", ex.Message);
+        }
+
+        [Fact]
+        public async Task LoginAsync_WrongPassword_Fails_AndMeWithoutSessionIsNull()
+        {
+            using (var http = new HttpClient())
+            {
+                var first = await http.PostAsJsonAsync(_stub.BaseUrl + "/api/auth/register", new { username = "login_user", password = "secret1" });
+                first.EnsureSuccessStatusCode();
+            }
+
+            var api = new ApiService(new TokenStore());
+            await Assert.ThrowsAsync<HttpRequestException>(() => api.LoginAsync("login_user", "wrong-password"));
+            Assert.Null(await api.MeAsync());
+        }
+
+        [Fact]
+        public async Task DownloadAndStageZipAsync_UnpacksRelease_AndRefusesWrongSha256()
+        {
+            var check = await new ApiService(new TokenStore()).CheckUpdateAsync("1.0.0.0");
+            using var http = new HttpClient();
+
+            var staged = await UpdateService.DownloadAndStageZipAsync(http, check.DownloadUrl, _stub.ZipSha256, check.LatestVersion);
+            Assert.Equal("release " + StubServer.ReleaseVersion, File.ReadAllText(Path.Combine(staged.StageDir, "bralevex.exe")));
+
+            var wrongSha = new string('0', 64);
+            await Assert.ThrowsAsync<InvalidOperationException>(
+                () => UpdateService.DownloadAndStageZipAsync(http, check.DownloadUrl, wrongSha, check.LatestVersion));
+        }
+    }
+}
