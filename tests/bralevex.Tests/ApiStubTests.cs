@@ -17,6 +17,14 @@ namespace bralevex.Tests
             _stub = stub;
         }
 
+        // Signs a user up past ApiService, whose successful sign-up stores tokens with DPAPI (Windows only).
+        private async Task RegisterOnStubAsync(string username)
+        {
+            using var http = new HttpClient();
+            var response = await http.PostAsJsonAsync(_stub.BaseUrl + "/api/auth/register", new { username, password = "secret1" });
+            response.EnsureSuccessStatusCode();
+        }
+
         [Fact]
         public async Task CheckUpdateAsync_OffersOnlyANewerRelease()
         {
@@ -34,11 +42,7 @@ namespace bralevex.Tests
         [Fact]
         public async Task RegisterEasyAsync_TakenName_FailsWithServersMessage()
         {
-            using (var http = new HttpClient())
-            {
-                var first = await http.PostAsJsonAsync(_stub.BaseUrl + "/api/auth/register", new { username = "taken_name", password = "secret1" });
-                first.EnsureSuccessStatusCode();
-            }
+            await RegisterOnStubAsync("taken_name");
 
             var api = new ApiService(new TokenStore());
             var ex = await Assert.ThrowsAsync<Exception>(() => api.RegisterEasyAsync("taken_name", "secret1"));
@@ -48,11 +52,7 @@ namespace bralevex.Tests
         [Fact]
         public async Task LoginAsync_WrongPassword_Fails_AndMeWithoutSessionIsNull()
         {
-            using (var http = new HttpClient())
-            {
-                var first = await http.PostAsJsonAsync(_stub.BaseUrl + "/api/auth/register", new { username = "login_user", password = "secret1" });
-                first.EnsureSuccessStatusCode();
-            }
+            await RegisterOnStubAsync("login_user");
 
             var api = new ApiService(new TokenStore());
             await Assert.ThrowsAsync<HttpRequestException>(() => api.LoginAsync("login_user", "wrong-password"));
