@@ -39,6 +39,12 @@ namespace bralevex
             e.Handled = e.Text.Any(ch => ch < '0' || ch > '9');
         }
 
+        // 시/분 입력칸 → AggroHHMM (적용/저장/자동저장이 읽는 값)
+        private void AggroText_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            _vm.AggroHHMM = AggroHourText.Text + ":" + AggroMinText.Text;
+        }
+
         // =========================
         // 타이밍 상수
         // =========================
@@ -603,6 +609,9 @@ endlocal
 
                 _vm.AggroEnabled = _cfg.AggroEnabled;
                 _vm.AggroHHMM = _cfg.AggroBaseHHMM ?? "00:00";
+                var hhmm = _vm.AggroHHMM.Split(':');
+                AggroHourText.Text = hhmm[0];
+                AggroMinText.Text = hhmm.Length > 1 ? hhmm[1] : "";
                 _vm.AggroStatus = _vm.AggroEnabled ? ("기준 " + _vm.AggroHHMM + " / 12시간 반복") : "";
 
                 _vm.StatusText = "설정 로드 완료";

@@ -463,7 +463,7 @@ namespace bralevex
             try
             {
                 if (ResizeHandleGlyph != null)
-                    ResizeHandleGlyph.Opacity = 0.33;
+                    ResizeHandleGlyph.Opacity = opacity;
             }
             catch
             {
