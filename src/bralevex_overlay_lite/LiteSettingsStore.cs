@@ -10,7 +10,7 @@ namespace bralevex_overlay_lite;
 
 public static class LiteSettingsStore
 {
-	private static string FilePath => Path.Combine(
+	internal static string FilePath => Path.Combine(
 		Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "bralevex", "overlay_lite.json");
 
 	public static LiteAppSettings Load()
@@ -27,7 +27,8 @@ public static class LiteSettingsStore
 
 	public static void Save(LiteAppSettings settings)
 	{
-		Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-		File.WriteAllText(FilePath, JsonSerializer.Serialize(settings));
+		var path = FilePath;
+		Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+		File.WriteAllText(path, JsonSerializer.Serialize(settings));
 	}
 }

@@ -61,9 +61,8 @@ namespace bralevex.Tests
         [Fact]
         public void Load_BrokenFile_GivesDefaults()
         {
-            var path = Path.Combine(TestEnvironment.ConfigHome, "bralevex", "overlay_lite.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            File.WriteAllText(path, "{ not json");
+            LiteSettingsStore.Save(new LiteAppSettings());
+            File.WriteAllText(LiteSettingsStore.FilePath, "{ not json");
 
             var loaded = LiteSettingsStore.Load();
             Assert.Equal(BossCatalog.All.Count, loaded.SelectedBossKeys.Count);

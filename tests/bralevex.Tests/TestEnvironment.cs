@@ -11,7 +11,7 @@ namespace bralevex.Tests
     /// </summary>
     internal static class TestEnvironment
     {
-        public static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "bralevex-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "bralevex-tests-" + Guid.NewGuid().ToString("N"));
 
         [ModuleInitializer]
         internal static void PointPerUserFolderAtTemp()
