@@ -24,7 +24,7 @@ namespace bralevex
         }
 
         /// <summary>
-        /// zip을 다운로드하고(옵션) sha256 검증 후 지정 디렉터리에 압축 해제한다.
+        /// zip을 다운로드하고 sha256 검증 후(값이 없거나 placeholder면 거부) 지정 디렉터리에 압축 해제한다.
         /// </summary>
         public static async Task<StageResult> DownloadAndStageZipAsync(
             HttpClient http,
@@ -58,7 +58,7 @@ namespace bralevex
             }
             log?.Invoke("다운로드 완료: " + zipPath);
 
-            // 3) sha256 검증(옵션)
+            // 3) sha256 검증(필수)
             if (!string.IsNullOrWhiteSpace(expectedSha256) && !LooksLikePlaceholder(expectedSha256))
             {
                 log?.Invoke("SHA256 검증 중...");
@@ -74,7 +74,7 @@ namespace bralevex
             }
             else
             {
-                log?.Invoke("SHA256 값이 없어서(또는 placeholder) 검증은 건너뜁니다.");
+                throw new InvalidOperationException("SHA256 값이 없어서(또는 placeholder) 검증할 수 없습니다.");
             }
 
             // 4) zip 해제
@@ -110,7 +110,7 @@ namespace bralevex
             var batPath = Path.Combine(Path.GetTempPath(), $"bralevex_update_{pid}.bat");
 
             var bat = BuildBat(pid, stagedDir, installDir, exePath);
-            File.WriteAllText(batPath, bat, Encoding.UTF8);
+            File.WriteAllText(batPath, bat, new UTF8Encoding(false));
 
             log?.Invoke("업데이터 실행: " + batPath);
 
@@ -131,6 +131,7 @@ namespace bralevex
             // /E: 하위 포함, /NFL /NDL /NJH /NJS: 로그 최소화, /R:3 /W:1 재시도
             return
 $@"@echo off
+chcp 65001 >NUL
 setlocal enabledelayedexpansion
 
 set PID={pid}
@@ -160,7 +161,7 @@ endlocal
 
         private static bool LooksLikePlaceholder(string sha)
         {
-            // ZIP_SHA256_PLACEHOLDER 같은 값이 DB에 그대로 들어가면 검증 실패나므로 방어
+            // ZIP_SHA256_PLACEHOLDER 같은 값이 DB에 그대로 들어간 경우(해시 없음으로 보고 거부)
             return sha.Contains("여기에", StringComparison.OrdinalIgnoreCase) || sha.Trim().Length < 32;
         }
 

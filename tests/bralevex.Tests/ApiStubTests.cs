@@ -60,7 +60,7 @@ namespace bralevex.Tests
         }
 
         [Fact]
-        public async Task DownloadAndStageZipAsync_UnpacksRelease_AndRefusesWrongSha256()
+        public async Task DownloadAndStageZipAsync_UnpacksRelease_AndRefusesWrongOrMissingSha256()
         {
             var check = await new ApiService(new TokenStore()).CheckUpdateAsync("1.0.0.0");
             using var http = new HttpClient();
@@ -68,9 +68,9 @@ namespace bralevex.Tests
             var staged = await UpdateService.DownloadAndStageZipAsync(http, check.DownloadUrl, _stub.ZipSha256, check.LatestVersion);
             Assert.Equal("release " + StubServer.ReleaseVersion, File.ReadAllText(Path.Combine(staged.StageDir, "bralevex.exe")));
 
-            var wrongSha = new string('0', 64);
-            await Assert.ThrowsAsync<InvalidOperationException>(
-                () => UpdateService.DownloadAndStageZipAsync(http, check.DownloadUrl, wrongSha, check.LatestVersion));
+            foreach (var badSha in new[] { new string('0', 64), "" })
+                await Assert.ThrowsAsync<InvalidOperationException>(
+                    () => UpdateService.DownloadAndStageZipAsync(http, check.DownloadUrl, badSha, check.LatestVersion));
         }
     }
 }
