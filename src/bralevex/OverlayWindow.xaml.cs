@@ -36,7 +36,8 @@ namespace bralevex
         private const int WS_EX_TOOLWINDOW = 0x00000080;
         /// <summary>
         /// Serves as both the route text and a marker: RefreshItems compares RouteText against it
-        /// so this message is not replaced by the single row's title.
+        /// so this message is not replaced by the single row's title until that row is within the
+        /// hour.
         /// </summary>
         private const string NoBossWithinOneHourText = "1시간 이내 출현 예정 없음";
         private readonly DispatcherTimer _timer;
@@ -264,6 +265,9 @@ namespace bralevex
             // Existing rows are indexed by key before anything changes, so the loop can reuse the
             // same objects that bound views already hold.
             var existing = Items.ToDictionary(x => x.Key, x => x);
+            // Rows that resolve to the same key keep only the first (the soonest), so Items never
+            // holds a key twice.
+            rows = rows.DistinctBy(x => string.IsNullOrWhiteSpace(x.Key) ? x.Title : x.Key).ToList();
             var wantedKeys = rows.Select(x => string.IsNullOrWhiteSpace(x.Key) ? x.Title : x.Key).ToHashSet();
 
             // Unwanted rows are removed first, so indices in the loop below refer only to
@@ -343,9 +347,12 @@ namespace bralevex
             }
 
             // When every shown row is timed, the route is rebuilt from the rows that remain, so a
-            // row that came due drops out of the route too. The rebuild is skipped while the
-            // no-boss message is shown or while untimed message rows are present.
-            if (RouteText != NoBossWithinOneHourText && Items.Count > 0)
+            // row that came due drops out of the route too. The rebuild is skipped while untimed
+            // message rows are present, and while the no-boss message is shown for a row that is
+            // still more than an hour away.
+            if ((RouteText != NoBossWithinOneHourText
+                 || Items.All(x => x.TargetTime.HasValue && (x.TargetTime.Value - DateTime.Now).TotalHours <= 1.0))
+                && Items.Count > 0)
             {
                 if (Items.All(x => x.TargetTime.HasValue))
                     RouteText = FormatRouteText(string.Join(" > ", Items.Select(x => x.Title)));
