@@ -118,7 +118,8 @@ namespace bralevex
             _http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             _api = new ApiService(_tokenStore);
 
-            _tick = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            // 알림은 정확한 초로 판정하므로 1초보다 촘촘히 돌려 밀린 타이머가 초를 건너뛰지 않게 한다
+            _tick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
             _tick.Tick += Tick;
 
             InitTray();
@@ -414,7 +415,7 @@ endlocal
         }
 
         // =========================
-        // Tick (1초)
+        // Tick (0.25초, 같은 초에는 FireOnceAsync가 한 번만 울림)
         // =========================
         private async void Tick(object? sender, EventArgs e)
         {
@@ -669,16 +670,18 @@ endlocal
             }
         }
 
-        private void SaveConfig()
+        private bool SaveConfig()
         {
             try
             {
                 WriteConfig(_cfg);
                 _vm.StatusText = "설정 자동 저장됨";
+                return true;
             }
             catch (Exception ex)
             {
                 _vm.StatusText = "설정 저장 실패: " + ex.Message;
+                return false;
             }
         }
 
@@ -822,8 +825,8 @@ endlocal
         private void Save_Click(object sender, RoutedEventArgs e)
         {
             PullUIToConfig();
-            SaveConfig();
-            _vm.StatusText = "설정 저장 완료";
+            if (SaveConfig())
+                _vm.StatusText = "설정 저장 완료";
         }
 
         private void ApplyAggro_Click(object sender, RoutedEventArgs e)
