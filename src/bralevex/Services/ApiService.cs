@@ -219,7 +219,7 @@ namespace bralevex.Services
                 return first;
 
             // 401이면 refresh 시도
-            if (!await TryRefreshAsync())
+            if (!await TryRefreshAsync(first.RequestMessage?.Headers.Authorization?.Parameter))
                 return first; // refresh도 실패하면 원래 401 반환
 
             // refresh 성공 시 재시도
@@ -240,7 +240,7 @@ namespace bralevex.Services
             return await _http.SendAsync(req);
         }
 
-        private async Task<bool> TryRefreshAsync()
+        private async Task<bool> TryRefreshAsync(string? rejectedAccessToken)
         {
             await _refreshLock.WaitAsync();
             try
@@ -249,8 +249,9 @@ namespace bralevex.Services
                 if (current == null)
                     return false;
 
-                // Access가 아직 유효해 보이면 굳이 refresh 안 함
-                if (current.AccessExpireAtUtc.HasValue &&
+                // 거절된 것과 다른 Access(다른 요청이 이미 갱신)가 아직 유효해 보이면 굳이 refresh 안 함
+                if (current.AccessToken != rejectedAccessToken &&
+                    current.AccessExpireAtUtc.HasValue &&
                     current.AccessExpireAtUtc.Value > DateTime.UtcNow.AddSeconds(15))
                 {
                     return true;
