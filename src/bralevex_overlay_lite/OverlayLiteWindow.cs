@@ -1006,14 +1006,16 @@ namespace bralevex_overlay_lite
         }
 
         /// <summary>
-        /// Stops both timers so no tick runs after close; the packet service is disposed only when
-        /// this window created it.
+        /// Stops both timers so no tick runs after close, and unhooks the packet handler so a
+        /// caller's service that keeps running no longer reaches this window; the packet service is
+        /// disposed only when this window created it.
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
             SaveOverlaySettings();
             _screenTimer.Stop();
             _passThroughTimer.Stop();
+            _packetService.Updated -= PacketService_Updated;
             if (_ownsPacketService) _packetService.Dispose();
             base.OnClosed(e);
         }
