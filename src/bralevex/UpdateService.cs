@@ -35,6 +35,8 @@ namespace bralevex
         {
             if (string.IsNullOrWhiteSpace(downloadUrl))
                 throw new InvalidOperationException("downloadUrl 이 비어있습니다.");
+            if (string.IsNullOrWhiteSpace(expectedSha256) || LooksLikePlaceholder(expectedSha256))
+                throw new InvalidOperationException("SHA256 값이 없어서(또는 placeholder) 검증할 수 없습니다.");
 
             // 1) 작업 폴더 준비
             var baseDir = Path.Combine(Path.GetTempPath(), "bralevex_update");
@@ -58,24 +60,17 @@ namespace bralevex
             }
             log?.Invoke("다운로드 완료: " + zipPath);
 
-            // 3) sha256 검증(필수)
-            if (!string.IsNullOrWhiteSpace(expectedSha256) && !LooksLikePlaceholder(expectedSha256))
+            // 3) sha256 검증(값은 맨 앞에서 확인)
+            log?.Invoke("SHA256 검증 중...");
+            var actual = ComputeSha256Hex(zipPath);
+            if (!actual.Equals(expectedSha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                log?.Invoke("SHA256 검증 중...");
-                var actual = ComputeSha256Hex(zipPath);
-                if (!actual.Equals(expectedSha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                {
-                    throw new InvalidOperationException(
-                        "SHA256 불일치\n" +
-                        "기대: " + expectedSha256 + "\n" +
-                        "실제: " + actual);
-                }
-                log?.Invoke("SHA256 검증 OK");
+                throw new InvalidOperationException(
+                    "SHA256 불일치\n" +
+                    "기대: " + expectedSha256 + "\n" +
+                    "실제: " + actual);
             }
-            else
-            {
-                throw new InvalidOperationException("SHA256 값이 없어서(또는 placeholder) 검증할 수 없습니다.");
-            }
+            log?.Invoke("SHA256 검증 OK");
 
             // 4) zip 해제
             var extractDir = Path.Combine(workDir, "extracted");
