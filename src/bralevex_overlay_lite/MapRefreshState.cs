@@ -5,10 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Windows;
-using System.Windows.Controls;
-using NAudio.Wave;
 
 namespace bralevex_overlay_lite;
 
@@ -24,7 +20,7 @@ internal sealed class MapRefreshState
 	public void Push(IReadOnlyDictionary<string, long> candidate)
 	{
 		var now = DateTime.UtcNow;
-		// 新しい更新グループの始まり
+		// The start of a new update group
 		if (_lastPacketUtc == DateTime.MinValue || now - _lastPacketUtc > MaxPacketGap)
 		{
 			_firstPacketUtc = now;

@@ -4,11 +4,6 @@
  * empty, except for TextColor, which falls back to its default colour.
  */
 using System.ComponentModel;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Threading;
 
 namespace bralevex_overlay_lite;
 
