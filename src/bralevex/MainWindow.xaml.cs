@@ -110,7 +110,7 @@ namespace bralevex
             InitializeComponent();
             DataContext = _vm;
 
-            // (확인용) 제목에 버전 표시하고 싶으면
+            // 버전 표시
             _vm.AppVersionText = "버전 " + GetCurrentVersionString();
 
             _http.BaseAddress = new Uri(Environment.GetEnvironmentVariable(ApiService.BaseUrlVariable) ?? API_BASE_URL);
@@ -183,7 +183,7 @@ namespace bralevex
             }
         }
 
-        // (추가) exe 버전 문자열 얻기
+        // exe 버전 문자열 얻기
         private static string GetCurrentVersionString()
         {
             var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
@@ -191,7 +191,7 @@ namespace bralevex
             return "0.0.0.0";
         }
 
-        // (추가) 서버와 비교해서 업데이트 있으면 즉시 업데이트
+        // 서버와 비교해서 업데이트 있으면 즉시 업데이트
         private async Task CheckForUpdateOnStartupAsync(
     Action<string>? setStatus = null,
     Action<string>? setDetail = null,
@@ -399,7 +399,7 @@ endlocal
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
 
-                System.Diagnostics.Process.Start(psi);
+                Process.Start(psi);
 
                 // 트레이 종료
                 _realExit = true;
@@ -848,7 +848,7 @@ endlocal
             try
             {
                 var url = "https://aion2.plaync.com/ko-kr/board/notice/list";
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                Process.Start(new ProcessStartInfo
                 {
                     FileName = url,
                     UseShellExecute = true
