@@ -11,7 +11,7 @@ namespace bralevex;
 /// </summary>
 public partial class LoginWindow : Window
 {
-    private readonly bralevex.Services.ApiService _api;
+    private readonly ApiService _api;
     private readonly CredentialStore _cred;
     public bool LoginSucceeded { get; private set; }
     public string UsernameUsed { get; private set; } = "";
@@ -30,7 +30,7 @@ public partial class LoginWindow : Window
                 {
                     IdBox.Text = saved.Username ?? "";
                     RememberPw.IsChecked = saved.RememberPassword;
-                    if (saved.RememberPassword && !String.IsNullOrWhiteSpace(saved.Password))
+                    if (saved.RememberPassword && !string.IsNullOrWhiteSpace(saved.Password))
                     {
                         PasswordBox.Password = saved.Password;
                     }
@@ -39,7 +39,7 @@ public partial class LoginWindow : Window
             catch { }
 
             ApplyMode();
-            ((IInputElement)IdBox).Focus();
+            IdBox.Focus();
         };
     }
 

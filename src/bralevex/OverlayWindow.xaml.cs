@@ -20,7 +20,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace bralevex
 {

@@ -139,11 +139,7 @@ namespace bralevex.Services
 
         public async Task<MeResult?> MeAsync()
         {
-            using var resp = await SendWithAuthRetryAsync(() =>
-            {
-                var req = new HttpRequestMessage(HttpMethod.Get, "/api/auth/me");
-                return req;
-            });
+            using var resp = await SendWithAuthRetryAsync(() => new HttpRequestMessage(HttpMethod.Get, "/api/auth/me"));
 
             if (!resp.IsSuccessStatusCode) return null;
 

@@ -14,10 +14,10 @@ namespace bralevex.Services
 
         public CredentialStore()
         {
-            _dir = System.IO.Path.Combine(
+            _dir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "bralevex");
-            _path = System.IO.Path.Combine(_dir, "login.dat");
+            _path = Path.Combine(_dir, "login.dat");
         }
 
         public sealed class CredentialState

@@ -50,7 +50,7 @@ namespace bralevex.Services
             var json = JsonSerializer.Serialize(state);
             var bytes = Encoding.UTF8.GetBytes(json);
 
-            var protectedBytes = System.Security.Cryptography.ProtectedData.Protect(
+            var protectedBytes = ProtectedData.Protect(
                 bytes,
                 optionalEntropy: null,
                 scope: DataProtectionScope.CurrentUser);
@@ -67,7 +67,7 @@ namespace bralevex.Services
 
                 var protectedBytes = await File.ReadAllBytesAsync(_tokenPath);
 
-                var bytes = System.Security.Cryptography.ProtectedData.Unprotect(
+                var bytes = ProtectedData.Unprotect(
                     protectedBytes,
                     optionalEntropy: null,
                     scope: DataProtectionScope.CurrentUser);
