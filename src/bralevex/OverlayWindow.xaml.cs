@@ -248,8 +248,7 @@ namespace bralevex
                 return;
             }
 
-            // Uses <= so a row exactly one hour away still counts as within the hour.
-            var within1h = timed.Where(x => (x.TargetTime!.Value - now).TotalHours <= 1.0).ToList();
+            var within1h = timed.Where(x => IsWithinOneHour(x.TargetTime!.Value, now)).ToList();
             if (within1h.Count > 0)
                 ApplyRows(
                     within1h,
@@ -266,8 +265,8 @@ namespace bralevex
             var existing = Items.ToDictionary(x => x.Key, x => x);
             // Rows that resolve to the same key keep only the first (the soonest), so Items never
             // holds a key twice.
-            rows = rows.DistinctBy(x => string.IsNullOrWhiteSpace(x.Key) ? x.Title : x.Key).ToList();
-            var wantedKeys = rows.Select(x => string.IsNullOrWhiteSpace(x.Key) ? x.Title : x.Key).ToHashSet();
+            rows = rows.DistinctBy(KeyOf).ToList();
+            var wantedKeys = rows.Select(KeyOf).ToHashSet();
 
             // Unwanted rows are removed first, so indices in the loop below refer only to
             // surviving or newly inserted rows.
@@ -282,7 +281,7 @@ namespace bralevex
             for (int i = 0; i < rows.Count; i++)
             {
                 var source = rows[i];
-                var key = string.IsNullOrWhiteSpace(source.Key) ? source.Title : source.Key;
+                var key = KeyOf(source);
                 if (existing.TryGetValue(key, out var item))
                 {
                     item.Title = source.Title;
@@ -313,6 +312,14 @@ namespace bralevex
             RouteText = FormatRouteText(routeText);
             RefreshItems(keepUntimedAsMessage);
         }
+
+        // A blank Key falls back to Title, which is then the row's identity.
+        private static string KeyOf(OverlayAlarmItem row)
+            => string.IsNullOrWhiteSpace(row.Key) ? row.Title : row.Key;
+
+        // Uses <= so a row exactly one hour away still counts as within the hour.
+        private static bool IsWithinOneHour(DateTime target, DateTime now)
+            => (target - now).TotalHours <= 1.0;
 
         private void RefreshItems(bool keepUntimedAsMessage = false)
         {
@@ -350,7 +357,7 @@ namespace bralevex
             // message rows are present, and while the no-boss message is shown for a row that is
             // still more than an hour away.
             if ((RouteText != NoBossWithinOneHourText
-                 || Items.All(x => x.TargetTime.HasValue && (x.TargetTime.Value - DateTime.Now).TotalHours <= 1.0))
+                 || Items.All(x => x.TargetTime.HasValue && IsWithinOneHour(x.TargetTime.Value, DateTime.Now)))
                 && Items.Count > 0)
             {
                 if (Items.All(x => x.TargetTime.HasValue))
